@@ -207,6 +207,26 @@ public static class LauncherTests
         Check(!Directory.Exists(Path.Combine(
             output, "rejected-cache")),
             "rejected disc wrote cache");
+        // The launcher itself, started from a fresh folder with this image, must save its path
+        // and exit non-zero with the revision message, leaving no cache.
+        string start = Path.Combine(output, "launcher-start");
+        string iso = Path.GetFullPath(unsupported);
+        Directory.CreateDirectory(start);
+        ProcessStartInfo launch = new ProcessStartInfo(
+            typeof(LauncherTests).Assembly.Location,
+            LaunchCore.Quote(iso));
+        launch.UseShellExecute = false;
+        launch.RedirectStandardOutput = true;
+        launch.RedirectStandardError = true;
+        launch.WorkingDirectory = start;
+        Check(LaunchCore.RunProcess(launch, start).Result != 0 &&
+              File.ReadAllText(Path.Combine(start, "stderr.txt"))
+                  .Contains("Unsupported game revision") &&
+              LaunchCore.ReadSettings(Path.Combine(start,
+                  "settings.json")).IsoPath == iso &&
+              !Directory.Exists(Path.Combine(start, "cache")),
+              "launcher start");
+        Directory.Delete(start, true);
         File.Delete(unsupported);
         File.Delete(path);
         File.WriteAllText(Path.Combine(
@@ -216,6 +236,7 @@ public static class LauncherTests
             "combinations; inherited timing/diagnostic isolation; " +
             "test-profile confinement; synthetic XDVDFS read; " +
             "malformed header/bounds/cycle; unsupported revision " +
-            "leaves no cache.\r\n");
+            "leaves no cache; launcher start saves the image " +
+            "and refuses its revision.\r\n");
     }
 }
