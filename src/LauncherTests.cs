@@ -168,7 +168,7 @@ public static class LauncherTests
                 LaunchCore.ReadExecutable(m); });
         // A start sector of uint.MaxValue lies far past the 40-sector image.
         bad = (byte[])disc.Clone();
-        BitConverter.GetBytes(unchecked((uint)-1))
+        BitConverter.GetBytes(uint.MaxValue)
             .CopyTo(bad, directory + 4);
         Reject(() => {
             using (MemoryStream m =
