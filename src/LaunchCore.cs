@@ -53,7 +53,7 @@ public static class LaunchCore
  public static byte[] ReadExecutable(Stream disc)
  {
   byte[] sector = ReadAt(disc, 65536, 2048);
-  string magic = "MICROSOFT*XBOX*MEDIA"; byte[] m = new byte[20]; Encoding.ASCII.GetBytes(magic).CopyTo(m, 0);
+  byte[] m = Encoding.ASCII.GetBytes("MICROSOFT*XBOX*MEDIA");
   // The volume descriptor sits in sector 32 (32 × 2048 = 65536), and the 20-byte magic must appear
   // both at its start and at offset 2028, its last 20 bytes.
   for (int i = 0; i < 20; i++) if (sector[i] != m[i] || sector[2028+i] != m[i]) throw new InvalidDataException("Use an extracted Xbox game-partition ISO (XDVDFS at sector 32). Full-disc and compressed images are not supported.");
