@@ -150,14 +150,12 @@ public static class LauncherTests
             disc, directory + 14);
         disc[2048 * 34] = 7;
         disc[2048 * 34 + 3] = 9;
-        MemoryStream ms = new MemoryStream(disc, false);
-        try
+        using (MemoryStream ms = new MemoryStream(disc, false))
         {
             byte[] exe = LaunchCore.ReadExecutable(ms);
             Check(exe.Length == 4 && exe[0] == 7 && exe[3] == 9,
                   "synthetic executable read");
         }
-        finally { if (ms != null) ms.Dispose(); }
         // Each malformed case starts from a fresh clone, so only one field differs from the valid
         // image.
         byte[] bad = (byte[])disc.Clone();
